@@ -218,7 +218,7 @@ namespace Elvaria.Windows {
     internal const string Version = "0.1.20";
     internal static readonly string DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElvariaWindows");
 
-    [DllImport("shell32.dll")]
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SetCurrentProcessExplicitAppUserModelID(string id);
 
     [STAThread]

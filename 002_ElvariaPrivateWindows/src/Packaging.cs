@@ -153,7 +153,7 @@ namespace Elvaria.PrivateWindows
             // Unknown live content is refused before the first write. Replacements are retained only
             // for a same-directory rollback until ownership has been recorded and verified.
             if (installed == null) Require(!Directory.Exists(paths.Target) || Directory.GetFileSystemEntries(paths.Target).Length == 0, "The target contains untracked files and will not be replaced.");
-            else if (new Version(release.version) <= new Version(installed.version)) foreach (var file in payload) Require(installed.files.Any(old => old.path == file.path && old.sha256 == file.sha256), "This build differs from the installed build. Uninstall the prior app first; its browser profile will be preserved.");
+            else if (new Version(Regex.Match(release.version, @"^\d+(\.\d+){2,3}").Value) <= new Version(Regex.Match(installed.version, @"^\d+(\.\d+){2,3}").Value)) foreach (var file in payload) Require(installed.files.Any(old => old.path == file.path && old.sha256 == file.sha256), "This build differs from the installed build. Uninstall the prior app first; its browser profile will be preserved.");
             // The lookup with Single cannot miss here: ReadInstalled has already proved that the
             // installed list holds each of the nine installed names exactly once. An existing file
             // must match its recorded hash, so a file with no installed manifest blocks the
