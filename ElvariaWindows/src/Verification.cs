@@ -1,13 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
-using System.Diagnostics.Eventing.Reader;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Web.Script.Serialization;
 
 namespace Elvaria.Windows
