@@ -282,9 +282,7 @@ namespace Elvaria.PrivateWindows
             // Scheduling is allowed only from the installed Uninstall.exe while its hash still
             // matches the record.
             Require(SamePath(Assembly.GetEntryAssembly().Location, installedCopy) && Hash(installedCopy) == manifest.files.Single(file => file.path == "Uninstall.exe").sha256, "The installed uninstaller does not match its recorded hash.");
-            string temporaryDirectory = Path.GetTempPath();
-            string temporaryPrefix = "Elvaria-Uninstall-";
-            string helper = LocalPath(Path.Combine(temporaryDirectory, temporaryPrefix + Guid.NewGuid().ToString("N") + ".exe"));
+            string helper = LocalPath(Path.Combine(Path.GetTempPath(), "Elvaria-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe"));
             // A copy remains after the target is deleted.
             File.Copy(installedCopy, helper, false);
             // The helper receives this process id so it waits until this process exits before it

@@ -141,7 +141,7 @@ namespace Elvaria.Windows {
         installed.ToString() != version || sha256 == null || !Regex.IsMatch(sha256, @"\A[0-9a-f]{64}\z") || signature == null) return false;
       // Provider type 24 is the AES provider, needed for SHA-256 signatures with
       // RSACryptoServiceProvider.
-      using (var verifier = new RSACryptoServiceProvider(new CspParameters(24) { }))
+      using (var verifier = new RSACryptoServiceProvider(new CspParameters(24)))
       {
         verifier.PersistKeyInCsp = false;
         verifier.FromXmlString(PublicKey);
@@ -243,8 +243,7 @@ namespace Elvaria.Windows {
         // This copy is the only one running, so no window holds a pending flow to finish.
         if (oauthReturn != null) { MessageBox.Show("Sign-in expired. Open Elvaria and try again.", "Elvaria", MessageBoxButtons.OK, MessageBoxIcon.Information); return 0; }
         try {
-          const string entry = NavigationPolicy.StartUrl;
-          using (var window = new PlayerWindow(entry, verify, null, null))
+          using (var window = new PlayerWindow(NavigationPolicy.StartUrl, verify, null, null))
           using (verify ? null : new OAuthActivation(window.ReceiveOAuthReturn))
             Application.Run(window);
         } catch (Exception exception) {
