@@ -136,9 +136,9 @@ namespace Elvaria.Windows {
     }
 
     private bool ValidSignature() {
-      Version installed;
-      if (!Version.TryParse(version, out installed) || installed.Build < 0 || installed.Revision >= 0 ||
-        installed.ToString() != version || sha256 == null || !Regex.IsMatch(sha256, @"\A[0-9a-f]{64}\z") || signature == null) return false;
+      Version parsed;
+      if (!Version.TryParse(version, out parsed) || parsed.Build < 0 || parsed.Revision >= 0 ||
+        parsed.ToString() != version || sha256 == null || !Regex.IsMatch(sha256, @"\A[0-9a-f]{64}\z") || signature == null) return false;
       // Provider type 24 is the AES provider, needed for SHA-256 signatures with
       // RSACryptoServiceProvider.
       using (var verifier = new RSACryptoServiceProvider(new CspParameters(24)))
